@@ -276,14 +276,16 @@ namespace StarsAcopPlugin
             if (isWriting)
                 msgOut += " (WRITE)";
             AddMessage(msgOut);
+            // if we are reading, we need to wait for the responce to be received.
+            // Wait on the Stars Callback Handler to release the semaphore; marked before sending,
+            // since the reply may arrive before Send returns
+            if (!isWriting)
+                starsLink.SetIsSynchronous(true);
             // Sending the command: this is an asynchronous method of StarsInterface
             starsLink.GetStarsInterface().Send(linkAddr + " " + linkCmd + sout);
             // Writes return as soon as the command is queued; no reply is awaited.
             if (isWriting)
                 return 0;
-            // if we are reading, we need to wait for the responce to be received.
-            // Wait on the Stars Callback Handler to release the semaphore
-            starsLink.SetIsSynchronous(true);
             try
             {
                 // for now, we wait at most 5 seconds on the semaphore
@@ -771,7 +773,7 @@ namespace StarsAcopPlugin
         public class StarsLink
         {
             // events, callbacks, and other cosmetics
-            public Semaphore starsSynchronousSemaphore = new Semaphore(1, 1);       // start with 1 Semaphore for the calling thread
+            public Semaphore starsSynchronousSemaphore = new Semaphore(0, 1);       // start unsignalled: a read waits until the handler releases it
             /// <summary>
             /// Keyed by connection key, so one AcopLink registers only once however often it
             /// attaches or executes.
