@@ -1231,7 +1231,7 @@ namespace AcopControl
                     foreach (AcopLink lnk in lnks)
                         if ((
                              (String.Equals(lnk.addr, address, StringComparison.CurrentCultureIgnoreCase) && String.Equals(lnk.prop, property, StringComparison.CurrentCultureIgnoreCase))
-                          ) || lnk.lid < 0) // also check if the link is not busy
+                          ) && lnk.lid < 0) // also check if the link is not busy
                         {
                             link = lnk; break;
                         }
