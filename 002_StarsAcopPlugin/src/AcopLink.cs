@@ -268,10 +268,10 @@ namespace StarsAcopPlugin
             bool isWriting = din != null;   // will always be false if from connection, only both for connection without address
             // Write payload is the space-joined data, e.g. din {5} sends "Io:Bpm:0 SetValue 5 ".
             string sout = isWriting ? " " + GetStarsString(din) : "";
-            // Same index-3 device token as in Attach. Only the first '/' token of the property is
-            // sent as the command.
+            // Same index-3 device token as in Attach. Only the first space-separated token of the
+            // property is sent as the command, e.g. "SetValue" of "SetValue _ChangedValue".
             string linkAddr = addr.Split(new Char[] { '/' })[3];
-            string linkCmd = prop.Split(new Char[] { '/' })[0];
+            string linkCmd = prop.Split(new Char[] { ' ' })[0];
             string msgOut = "Execute " + linkAddr + " " + linkCmd + sout;
             if (isWriting)
                 msgOut += " (WRITE)";
