@@ -304,7 +304,7 @@ namespace StarsAcopPlugin
                 starsLink.SetIsSynchronous(false);
                 return -1;
             }
-            return sts = 0;     // Success
+            return sts;         // as the handler set it from the reply: 0, or -1 for an error reply
         }
         // fill a structure with a string converted to fiit (if possible)
         private static Boolean ValueIsNumber(Type type)
