@@ -850,10 +850,10 @@ namespace StarsAcopPlugin
             {
                 int occurance = 0;
                 foreach (AcopTransport.AcopLink lnk in this.acopLnks.Values)
-                    if (lnk.GetAddress() == nAddr)
+                    if (lnk.GetAddress() == nAddr && lnk.GetAcopLinkCallback() != null)
                         occurance++;
-                // True only when more than one registered link shares the address; a single link
-                // counts as "not yet registered".
+                // True only when more than one attached link (one with a callback) shares the
+                // address; a single one, the link attaching now, counts as "not yet registered".
                 if (occurance > 1) return true;
                 return false;
             }
