@@ -999,13 +999,14 @@ namespace StarsAcopPlugin
                                     // double reply, e.g. flag 2 with {1,2,3,4} gives {3}. An
                                     // out-of-range flag or NONE (-1) keeps the whole array.
                                     int flag = lnk.GetFlags();              // flag is used to select the element to output
+                                    object linkData = dataObject;           // each link picks from the whole reply
                                     if ((flag >= 0) && (dataObject is double[]))
                                     {
                                         double[] dataArray = (double[])dataObject;
                                         if (dataArray.Length > 1 && (flag < dataArray.Length))
-                                            dataObject = new double[] { dataArray[flag] };
+                                            linkData = new double[] { dataArray[flag] };
                                     }
-                                    lnk.SetOutputDataObject(dataObject);
+                                    lnk.SetOutputDataObject(linkData);
                                     lnk.SetLinkStatus(0);
                                     lnk.SetLinkStatusString("success");
                                     AcopLinkCallback acopCallBack;
