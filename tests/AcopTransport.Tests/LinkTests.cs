@@ -36,6 +36,10 @@ namespace AcopControl.Tests
          Assert.Equal(0, second.Attach(null, null, 0, 0, null));
          Assert.Equal(0, first.Attach(null, null, 0, 0, null));
          Assert.Equal(new[] { first, second }, AcopLink.GetAcopLinkTable(control));
+         Assert.Equal(0, first.Detach());
+         Assert.Equal(new[] { second }, AcopLink.GetAcopLinkTable(control));
+         Assert.Equal(0, first.Attach(null, null, 0, 0, null));
+         Assert.Equal(new[] { first, second }, AcopLink.GetAcopLinkTable(control));
          Assert.Equal(2, AcopLink.GetAcopLinks(control).Length);
          Assert.Contains(AcopLink.GetAcopLink((Object)control), new[] { first, second });
          AcopLink.ClearAcopLinkTable(control);
@@ -86,7 +90,7 @@ namespace AcopControl.Tests
       public void MonitorRaisesOneUpdateForEachChangeUntilDetached()
       {
          String addr = stars.Address("Io:Bpm:2");
-         AcopLink writer = AcopLink.GetAcopLink("STARS", addr, "SetValue", new Component());
+         AcopLink writer = AcopLink.GetAcopLink("STARS", addr, "SetValue _ChangedValue", new Component());
          AcopLink reader = AcopLink.GetAcopLink("STARS", addr, Reading, new Component());
          AcopLink monitor = AcopLink.GetAcopLink("STARS", addr, Monitoring, new Component());
          writer.Execute(null, new double[] { 1 }, 0);
@@ -99,9 +103,9 @@ namespace AcopControl.Tests
          Assert.Same(reference, monitor.GetCallbackReference());
          for (int value = 4; value <= 5; value++)
          {
-            writer.Execute(null, new double[] { value }, 0);
+            writer.Execute(null, new double[] { value, value + 1 }, 0);
             Assert.True(updated.WaitOne(5000));
-            Assert.Equal(new double[] { value }, monitor.GetOutputDataAsDouble());
+            Assert.Equal(new double[] { value, value + 1 }, monitor.GetOutputDataAsDouble());
          }
          Assert.Equal(0, monitor.Detach());
          writer.Execute(null, new double[] { 6 }, 0);

@@ -894,6 +894,9 @@ namespace AcopControl
                 // negative value leaves it idle and out of the per-control list.
                 lid = alnk.Attach(flgs, intvl, alnk, thisCallback);
             }
+            // An attached link goes back in the table, which Detach took it out of, and its
+            // control's cached list is rebuilt on the next read.
+            if (lid >= 0 && linkKey != null) { AddAcopLink(linkKey, this); markAsStale(this); }
             return lid;
         } //  public int Attach(object DataOut, object DataIn, int Flags, int interval, Object reference)
 
@@ -908,6 +911,7 @@ namespace AcopControl
             alnk.GetConnection(prot, addr, prop, dout, Offset, Length, din, flgs, thisAcop);
             alnk.SetAcopControlLink(this);
             lid = alnk.Attach(flgs, intvl, alnk, thisCallback);
+            if (lid >= 0 && linkKey != null) { AddAcopLink(linkKey, this); markAsStale(this); }
             return lid;
         } //  public int Attach(object DataOut, int Offset, int Length, object DataIn, int Flags, int interval, Object reference)
 
