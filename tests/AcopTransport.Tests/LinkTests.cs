@@ -40,6 +40,11 @@ namespace AcopControl.Tests
          Assert.Equal(new[] { second }, AcopLink.GetAcopLinkTable(control));
          Assert.Equal(0, first.Attach(null, null, 0, 0, null));
          Assert.Equal(new[] { first, second }, AcopLink.GetAcopLinkTable(control));
+         AcopLink unlisted = AcopLink.GetAcopLink("STARS", addr, "GetValue _ChangedValue", control, false);
+         Assert.Equal(0, unlisted.Attach(null, null, 0, 0, null));
+         Assert.Equal(new[] { first, second }, AcopLink.GetAcopLinkTable(control));
+         Assert.Null(AcopLink.GetAcopLink(unlisted.GetConnectionKey()));
+         Assert.Equal(0, unlisted.Detach());
          Assert.Equal(2, AcopLink.GetAcopLinks(control).Length);
          Assert.Contains(AcopLink.GetAcopLink((Object)control), new[] { first, second });
          AcopLink.ClearAcopLinkTable(control);

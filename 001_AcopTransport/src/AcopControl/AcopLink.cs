@@ -78,6 +78,7 @@ namespace AcopControl
         /// the key used in AddAcopLink.
         /// </summary>
         string linkKey = null;
+        bool takenFromTable = false; // set when Detach removed this link's own table entry
         /// <summary>
         /// Creation rank from orderedRefCounter. It stays 0 if the constructor failed before
         /// assigning it.
@@ -761,6 +762,7 @@ namespace AcopControl
             String key = GetConnectionKey();
             if (key != null)
             {
+                if (lnkTbl.ContainsKey(key) && lnkTbl[key] == this) takenFromTable = true;
                 lnkTbl.Remove(key);
             }
             markAsStale(this);
@@ -894,9 +896,10 @@ namespace AcopControl
                 // negative value leaves it idle and out of the per-control list.
                 lid = alnk.Attach(flgs, intvl, alnk, thisCallback);
             }
-            // An attached link goes back in the table, which Detach took it out of, and its
+            // An attached link that Detach took out of the table goes back in it, and its
             // control's cached list is rebuilt on the next read.
-            if (lid >= 0 && linkKey != null) { AddAcopLink(linkKey, this); markAsStale(this); }
+            if (lid >= 0 && takenFromTable) { takenFromTable = false; AddAcopLink(linkKey, this); }
+            if (lid >= 0) markAsStale(this);
             return lid;
         } //  public int Attach(object DataOut, object DataIn, int Flags, int interval, Object reference)
 
@@ -911,7 +914,8 @@ namespace AcopControl
             alnk.GetConnection(prot, addr, prop, dout, Offset, Length, din, flgs, thisAcop);
             alnk.SetAcopControlLink(this);
             lid = alnk.Attach(flgs, intvl, alnk, thisCallback);
-            if (lid >= 0 && linkKey != null) { AddAcopLink(linkKey, this); markAsStale(this); }
+            if (lid >= 0 && takenFromTable) { takenFromTable = false; AddAcopLink(linkKey, this); }
+            if (lid >= 0) markAsStale(this);
             return lid;
         } //  public int Attach(object DataOut, int Offset, int Length, object DataIn, int Flags, int interval, Object reference)
 
