@@ -122,6 +122,7 @@ namespace AcopControl.Tests
       public void TraceMonitorAndOtherCallsReachThePlugin()
       {
          AcopLink link = AcopLink.GetAcopLink("STARS", stars.Address("Io:Bpm:4"), "SetValue", new Component());
+         Assert.Null(link.GetOutputChannelNames()); // asked before the first call, the link stays usable
          Assert.Equal(0, link.Execute(null, new double[] { 1 }, 2));
          Assert.Equal(2, link.GetLinkFlags());
          AcopTraceParameters param = new AcopTraceParameters();

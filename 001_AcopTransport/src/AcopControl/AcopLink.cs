@@ -695,11 +695,12 @@ namespace AcopControl
             if (alnk == null) return null;
             // An uninitialized transport link is replaced by the factory's link for this key. If
             // the factory has none, the request is delegated to another registered, initialized
-            // link of the same control.
+            // link of the same control, and this link keeps its own transport link.
             if (!alnk.IsInitialized())
             {
-                alnk = AcopTransport.AcopLinkFactory.GetAcopLink(linkKey);
-                if (alnk == null)
+                AcopTransport.AcopLink flnk = AcopTransport.AcopLinkFactory.GetAcopLink(linkKey);
+                if (flnk != null) alnk = flnk;
+                else
                 {
                     AcopLink lnk = AcopLink.GetAcopLink((Object)GetAcopControl());
                     if (lnk != null) return lnk.GetOutputChannelNames();
