@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace AcopControl.Tests
@@ -116,6 +117,37 @@ namespace AcopControl.Tests
          writer.Execute(null, new double[] { 6 }, 0);
          Assert.False(updated.WaitOne(500));
          Assert.Equal(2, updates);
+      }
+
+      [Fact]
+      public void MonitorOfAUserControlUpdatesOnItsThread()
+      {
+         String addr = stars.Address("Io:Bpm:5");
+         UserControl control = null;
+         ManualResetEvent shown = new ManualResetEvent(false);
+         Thread ui = new Thread(() =>
+         {
+            Form form = new Form();
+            control = new UserControl();
+            form.Controls.Add(control);
+            form.Load += (sender, e) => shown.Set();
+            Application.Run(form);
+         });
+         ui.SetApartmentState(ApartmentState.STA);
+         ui.IsBackground = true;
+         ui.Start();
+         Assert.True(shown.WaitOne(10000));
+         AcopLink writer = AcopLink.GetAcopLink("STARS", addr, "SetValue", new Component());
+         AcopLink monitor = AcopLink.GetAcopLink("STARS", addr, Monitoring, control);
+         Thread updating = null;
+         AutoResetEvent updated = new AutoResetEvent(false);
+         monitor.acopUpdated += (sender, lnk) => { updating = Thread.CurrentThread; updated.Set(); };
+         Assert.Equal(0, monitor.Attach(new double[1], null, -1, 100, null));
+         writer.Execute(null, new double[] { 1 }, 0);
+         Assert.True(updated.WaitOne(5000));
+         Assert.Same(ui, updating);
+         monitor.Detach();
+         control.Invoke(new MethodInvoker(() => control.FindForm().Close()));
       }
 
       [Fact]

@@ -106,13 +106,13 @@ namespace AcopControl
             public acopCallback(AcopLink alink)
             {
                 thisAcopLink = alink;
-                // The control is captured once, at construction. The link constructor builds this
-                // callback before any SetAcopControl call can run, so thisAcopControl is normally
-                // null and the marshalling branch is skipped.
+                // The link constructor builds this callback before any SetAcopControl call can
+                // run, so the control is read again at each callback.
                 if (alink != null) thisAcopControl = alink.GetAcopControl();
             }
             public void callback(AcopTransport.AcopConnection lnk)
             {
+                thisAcopControl = thisAcopLink.GetAcopControl();
                 if (thisAcopControl != null && thisAcopControl is UserControl)
                 {
                     UserControl ctrl = (UserControl)thisAcopControl;
