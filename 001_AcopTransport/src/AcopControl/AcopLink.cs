@@ -760,6 +760,9 @@ namespace AcopControl
             // detach the transport.
             if (alnk == null) throw new Exception("link target does not exist or is not yet initialized");
             lid = -1; // set this as link not busy
+            // The tables are changed under their lock, as other threads and the finalizer use them.
+            lock (lnkTbl)
+            {
             String key = GetConnectionKey();
             if (key != null)
             {
@@ -770,6 +773,7 @@ namespace AcopControl
             // Result unused. This call rebuilds the control's cached link list, and this link no
             // longer qualifies because lid is now -1.
             GetAcopLinkTable(GetAcopControl()).Contains(this);
+            }
             return (alnk.Detach());
         } //  public int Detach()
 
@@ -900,7 +904,7 @@ namespace AcopControl
             // An attached link that Detach took out of the table goes back in it, and its
             // control's cached list is rebuilt on the next read.
             if (lid >= 0 && takenFromTable) { takenFromTable = false; AddAcopLink(linkKey, this); }
-            if (lid >= 0) markAsStale(this);
+            if (lid >= 0) lock (lnkTbl) markAsStale(this);
             return lid;
         } //  public int Attach(object DataOut, object DataIn, int Flags, int interval, Object reference)
 
@@ -916,7 +920,7 @@ namespace AcopControl
             alnk.SetAcopControlLink(this);
             lid = alnk.Attach(flgs, intvl, alnk, thisCallback);
             if (lid >= 0 && takenFromTable) { takenFromTable = false; AddAcopLink(linkKey, this); }
-            if (lid >= 0) markAsStale(this);
+            if (lid >= 0) lock (lnkTbl) markAsStale(this);
             return lid;
         } //  public int Attach(object DataOut, int Offset, int Length, object DataIn, int Flags, int interval, Object reference)
 
@@ -1291,7 +1295,7 @@ namespace AcopControl
         ~AcopLink()
         {
             // The finalizer runs on the finalizer thread and touches the static tables through
-            // Detach without the lnkTbl lock.
+            // Detach, under the lnkTbl lock.
             if (alnk != null) if (!alnk.IsDetached()) Detach();
         } //  ~AcopLink()
 
