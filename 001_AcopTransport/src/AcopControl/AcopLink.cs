@@ -1092,15 +1092,14 @@ namespace AcopControl
         public static AcopLink GetAcopLink(Object acop)
         {
             if (acop == null) return null;
-            // Matching is by the control's hash code as a prefix. Hash codes are not unique, and
-            // one code can be a prefix of another (for example "12" of "123"), so links of other
-            // controls may match.
+            // Matching is by the control's hash code as a prefix, then by the control itself, as
+            // one code can be a prefix of another (for example "12" of "123").
             String hashKey = (acop.GetHashCode().ToString());
             lock (lnkTbl)
             {
                 String[] keys = lnkTbl.Keys.ToArray();
                 foreach (String key in keys)
-                    if (key.StartsWith(hashKey) 
+                    if (key.StartsWith(hashKey) && lnkTbl[key].thisAcop == acop
                         && lnkTbl[key].alnk != null
                         && !lnkTbl[key].alnk.ToString().StartsWith("unitialized")) return lnkTbl[key];
             }
@@ -1116,7 +1115,7 @@ namespace AcopControl
                 List<AcopLink> lnks = new List<AcopLink>();
                 String[] keys = lnkTbl.Keys.ToArray();
                 foreach (String key in keys)
-                    if (key.StartsWith(hashKey)
+                    if (key.StartsWith(hashKey) && lnkTbl[key].thisAcop == acop
                         && lnkTbl[key].alnk != null
                         && !lnkTbl[key].alnk.ToString().StartsWith("unitialized")) 
                         lnks.Add(lnkTbl[key]);
