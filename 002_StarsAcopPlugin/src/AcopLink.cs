@@ -121,7 +121,10 @@ namespace StarsAcopPlugin
             int starsPort;
             if (!int.TryParse(starsHostPort[1], out starsPort))
                 throw new Exception("no valid STARS port found in address");
-            return getStarsLink(starsAddr[0], starsHostPort[0], starsHome + starsAddr[0] + ".key", starsPort);
+            StarsLink sl = getStarsLink(starsAddr[0], starsHostPort[0], starsHome + starsAddr[0] + ".key", starsPort);
+            if (sl == null)
+                slnk.stsString = "cannot connect to STARS server " + starsAddr[1];
+            return sl;
         }
         public static StarsLink getStarsLink(String nodeName, String srvHost, String key, int port)
         {
@@ -134,9 +137,11 @@ namespace StarsAcopPlugin
                 refnum++;
                 return sl;
             }
-            // The constructor catches connection errors itself, so a link is stored even if
-            // Connect failed, and later calls reuse it.
+            // The constructor catches connection errors itself and leaves no interface then: such
+            // a link is not stored, so that a later call connects anew.
             sl = new StarsLink(nodeName, srvHost, key, port);
+            if (sl.GetStarsInterface() == null)
+                return null;
             dict.Add(linkKey, sl);
             refnum = 1;
             return sl;
@@ -822,6 +827,7 @@ namespace StarsAcopPlugin
                 catch (StarsException e)
                 {
                     AddMessage("Error creating stars link: " + e.Message);
+                    si = null;
                 }
             }
             public void AddAcopLink(AcopTransport.AcopLink lnk)

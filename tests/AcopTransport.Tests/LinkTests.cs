@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using STARS;
 using Xunit;
 
 namespace AcopControl.Tests
@@ -188,6 +189,32 @@ namespace AcopControl.Tests
          Assert.Null(AcopLink.GetAcopLink("STARS", "", Reading, new Component()));
          Exception e = Assert.Throws<Exception>(() => new AcopLink("STARS").SetConnectionAddress(null));
          Assert.Equal("the 'address' parameter cannot be empty!", e.Message);
+      }
+
+      [Fact]
+      public void ServerDownAtTheFirstCallIsReachedOnceItIsUp()
+      {
+         TcpListener probe = new TcpListener(IPAddress.Loopback, 0); // finds a free port
+         probe.Start();
+         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+         probe.Stop();
+         String addr = "/Gui/localhost:" + port + "/Io:Bpm:0";
+         AcopLink writer = AcopLink.GetAcopLink("STARS", addr, "SetValue", new Component());
+         Assert.Equal(-1, writer.Execute(null, new double[] { 1 }, 0));
+         Assert.Equal("cannot connect to STARS server localhost:" + port, writer.GetStatusString());
+         StarsServer server = new StarsServer(port);
+         server.Start();
+         try
+         {
+            Assert.Equal(0, writer.Execute(null, new double[] { 2 }, 0));
+            AcopLink reader = AcopLink.GetAcopLink("STARS", addr, Reading, new Component());
+            Assert.Equal(0, reader.Execute(null, -1));
+            Assert.Equal(new double[] { 2 }, reader.GetOutputDataAsDouble());
+         }
+         finally
+         {
+            server.Stop();
+         }
       }
 
       [Fact]
