@@ -53,11 +53,6 @@ namespace StarsAcopPlugin
         private int doutOffset = -1, doutLength = -1;
         internal object dout;
         private object din;
-        /// <summary>
-        /// One static count shared by every entry in dict, not one per link. A new link resets it
-        /// to 1; removeStarsLink tears a link down when it reaches 0.
-        /// </summary>
-        private static int refnum               = 0;
 
         // class variables
         private AcopLinkCallback acopCallback = null;
@@ -134,7 +129,7 @@ namespace StarsAcopPlugin
             StarsLink sl;
             if (dict.TryGetValue(linkKey, out sl) == true)
             {
-                refnum++;
+                sl.refnum++;
                 return sl;
             }
             // The constructor catches connection errors itself and leaves no interface then: such
@@ -143,7 +138,7 @@ namespace StarsAcopPlugin
             if (sl.GetStarsInterface() == null)
                 return null;
             dict.Add(linkKey, sl);
-            refnum = 1;
+            sl.refnum = 1;
             return sl;
         }
         // to be used in detach (link counts down to remove )
@@ -168,10 +163,10 @@ namespace StarsAcopPlugin
             StarsLink sl;
             if (dict.TryGetValue(linkKey, out sl) == true)
             {
-                // Only when the shared count reaches zero is the server told to stop sending
+                // Only when the link's count reaches zero is the server told to stop sending
                 // events for prop, the connection closed and the entry dropped. Earlier detaches
                 // just count down.
-                if (--refnum == 0)
+                if (--sl.refnum == 0)
                 {
                     StarsInterface si = sl.GetStarsInterface();
                     // Undoes the "System flgon" registration sent in Attach.
@@ -784,6 +779,11 @@ namespace StarsAcopPlugin
             /// attaches or executes.
             /// </summary>
             private Dictionary<String, AcopTransport.AcopLink> acopLnks = new Dictionary<String, AcopTransport.AcopLink>();
+            /// <summary>
+            /// This connection's own count of users. A new link starts at 1; removeStarsLink tears
+            /// the link down when it reaches 0.
+            /// </summary>
+            internal int refnum = 0;
             /// <summary>
             /// Replies with this token in their parameters mark a server-side error; the text after
             /// it becomes the status string.

@@ -121,6 +121,36 @@ namespace AcopControl.Tests
       }
 
       [Fact]
+      public void DetachLeavesTheOtherLinksOfItsServerAttached()
+      {
+         StarsServer first = new StarsServer(0), second = new StarsServer(0);
+         first.Start();
+         second.Start();
+         try
+         {
+            String addr = "/Gui/localhost:" + first.GetPort() + "/Io:Bpm:0";
+            AcopLink monitor = AcopLink.GetAcopLink("STARS", addr, Monitoring, new Component());
+            AcopLink other = AcopLink.GetAcopLink("STARS", addr, "SetValue _ChangedValue", new Component());
+            AcopLink elsewhere = AcopLink.GetAcopLink("STARS", "/Gui/localhost:" + second.GetPort() + "/Io:Bpm:0", Monitoring, new Component());
+            AutoResetEvent updated = new AutoResetEvent(false);
+            monitor.acopUpdated += (sender, lnk) => updated.Set();
+            Assert.Equal(0, monitor.Attach(new double[1], null, -1, 100, null));
+            Assert.Equal(0, other.Attach(null, null, 0, 0, null));
+            Assert.Equal(0, elsewhere.Attach(null, null, 0, 0, null));
+            Assert.Equal(0, other.Detach());
+            Assert.Equal(0, other.Execute(null, new double[] { 1 }, 0));
+            Assert.True(updated.WaitOne(5000));
+            elsewhere.Detach();
+            monitor.Detach();
+         }
+         finally
+         {
+            first.Stop();
+            second.Stop();
+         }
+      }
+
+      [Fact]
       public void MonitorOfAUserControlUpdatesOnItsThread()
       {
          String addr = stars.Address("Io:Bpm:5");
