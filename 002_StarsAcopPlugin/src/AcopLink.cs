@@ -119,6 +119,9 @@ namespace StarsAcopPlugin
             StarsLink sl = getStarsLink(starsAddr[0], starsHostPort[0], starsHome + starsAddr[0] + ".key", starsPort);
             if (sl == null)
                 slnk.stsString = "cannot connect to STARS server " + starsAddr[1];
+            // a link counts once for the connection that it holds already
+            else if (sl == slnk.starsLink)
+                sl.refnum--;
             return sl;
         }
         public static StarsLink getStarsLink(String nodeName, String srvHost, String key, int port)
@@ -215,8 +218,8 @@ namespace StarsAcopPlugin
             this.flgs = Flags;
             this.acopCallback = cb;
             AddMessage("Attach " + addr);
-            // Increments the shared reference count; Detach must be called once per successful
-            // Attach to balance it.
+            // Counts this link once as a user of the connection, however often it attaches or
+            // executes; Detach releases it.
             starsLink = getStarsLink(this, addr);
             if (starsLink == null)
                 return -1;
@@ -240,10 +243,11 @@ namespace StarsAcopPlugin
             int retValue = 0;
             try
             {
-                if (addr != null)
+                if (addr != null && starsLink != null)
                 {
                     AddMessage("Detach " + prop);
                     removeStarsLink(addr, prop);
+                    starsLink = null;
                 }
             }
             catch (Exception)
@@ -257,7 +261,7 @@ namespace StarsAcopPlugin
         public int Execute(int Flags, int timeout)
         {
             flgs = Flags;
-            // Each Execute also counts up the shared reference count via getStarsLink.
+            // Execute counts this link as a user of the connection too, once, as Attach does.
             starsLink = getStarsLink(this, addr);
             if (starsLink == null)
                 return -1;
