@@ -167,8 +167,8 @@ namespace StarsAcopPlugin
             if (dict.TryGetValue(linkKey, out sl) == true)
             {
                 // Only when the link's count reaches zero is the server told to stop sending
-                // events for prop, the connection closed and the entry dropped. Earlier detaches
-                // just count down.
+                // events for the device given as prop, the connection closed and the entry
+                // dropped. Earlier detaches just count down.
                 if (--sl.refnum == 0)
                 {
                     StarsInterface si = sl.GetStarsInterface();
@@ -246,7 +246,8 @@ namespace StarsAcopPlugin
                 if (addr != null && starsLink != null)
                 {
                     AddMessage("Detach " + prop);
-                    removeStarsLink(addr, prop);
+                    // the device whose events Attach asked for, as in "System flgon Io:Bpm:0"
+                    removeStarsLink(addr, addr.Split(new Char[] { '/' })[3]);
                     starsLink = null;
                 }
             }
