@@ -201,14 +201,19 @@ namespace StarsAcopPlugin
         }
         public static void AddMessage(string msg)
         {
+            // Locked, as the callback thread logs too.
+            lock (msgs)
+            {
             msgs.AddLast(msg);
             // Keeps the log at MessageListSize by dropping the oldest entries first.
             while (msgs.Count > MessageListSize)
                 msgs.RemoveFirst();
+            }
         }
         public static string[] GetMessages()
         {
-            return msgs.ToArray();
+            lock (msgs)
+                return msgs.ToArray();
         }
         //         CLASS METHODS FOR ACOP PLUGIN INTERFACE
         // Attach (connect) to the current configuration
