@@ -732,7 +732,7 @@ namespace StarsAcopPlugin
         }
         public bool HasLinkStatusChanged()
         {
-            return sts == stsLastUpdate;
+            return sts != stsLastUpdate;
         }
         public bool HasPropertyQueryPrecedence(string context, string subsystem, string server)
         {
