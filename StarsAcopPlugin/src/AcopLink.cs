@@ -145,7 +145,7 @@ namespace StarsAcopPlugin
             return sl;
         }
         // to be used in detach (link counts down to remove )
-        public static void removeStarsLink(String address, String prop)
+        public static void removeStarsLink(String address, String device)
         {
             CheckStarsHomePath();
             // Must parse the address exactly as getStarsLink does, or the computed key will not
@@ -157,9 +157,9 @@ namespace StarsAcopPlugin
             int starsPort;
             if (!int.TryParse(starsHostPort[1], out starsPort))
                 throw new Exception("no valid STARS port found in address");
-            removeStarsLink(starsAddr[0], starsHostPort[0], starsHome + starsAddr[0] + ".key", starsPort, prop);
+            removeStarsLink(starsAddr[0], starsHostPort[0], starsHome + starsAddr[0] + ".key", starsPort, device);
         }
-        public static void removeStarsLink(String nodeName, String srvHost, String key, int port, String prop)
+        public static void removeStarsLink(String nodeName, String srvHost, String key, int port, String device)
         {
             AddMessage("Remove stars link to " + srvHost + ":" + port);
             String linkKey = nodeName + "/" + srvHost + "/" + key + ":" + port;
@@ -167,13 +167,13 @@ namespace StarsAcopPlugin
             if (dict.TryGetValue(linkKey, out sl) == true)
             {
                 // Only when the link's count reaches zero is the server told to stop sending
-                // events for the device given as prop, the connection closed and the entry
+                // events for the device, the connection closed and the entry
                 // dropped. Earlier detaches just count down.
                 if (--sl.refnum == 0)
                 {
                     StarsInterface si = sl.GetStarsInterface();
                     // Undoes the "System flgon" registration sent in Attach.
-                    si.Send("System flgoff " + prop);
+                    si.Send("System flgoff " + device);
                     si.Disconnect();
                     dict.Remove(linkKey);
                 }
