@@ -42,7 +42,7 @@ namespace StarsAcopPlugin
         /// Shared StarsLink per node/host/key/port across all plugin instances, so many links to
         /// one server reuse one StarsInterface connection.
         /// </summary>
-        private static Dictionary<string, StarsLink> dict = new Dictionary<string, StarsLink>();
+        private static Dictionary<string, StarsLink> starsLinkTable = new Dictionary<string, StarsLink>();
 
         /// <summary>
         /// Starts as NONE (-1), which the callback handler treats as "output the whole array"
@@ -96,8 +96,8 @@ namespace StarsAcopPlugin
         {
             // Keys have the form node/host/keyfile:port. The placeholder entry keeps browsers from
             // showing an empty list.
-            if (dict.Count > 0)
-                return dict.Keys.ToArray();
+            if (starsLinkTable.Count > 0)
+                return starsLinkTable.Keys.ToArray();
             else return new String[] { "no stars links found" };
         }
         // to be used in attach (link counts up)
@@ -130,7 +130,7 @@ namespace StarsAcopPlugin
             // "Gui/localhost/<starsHome>Gui.key:6057".
             String linkKey = nodeName + "/" + srvHost+ "/" + key + ":" + port;
             StarsLink sl;
-            if (dict.TryGetValue(linkKey, out sl) == true)
+            if (starsLinkTable.TryGetValue(linkKey, out sl) == true)
             {
                 sl.refnum++;
                 return sl;
@@ -140,7 +140,7 @@ namespace StarsAcopPlugin
             sl = new StarsLink(nodeName, srvHost, key, port);
             if (sl.GetStarsInterface() == null)
                 return null;
-            dict.Add(linkKey, sl);
+            starsLinkTable.Add(linkKey, sl);
             sl.refnum = 1;
             return sl;
         }
@@ -164,7 +164,7 @@ namespace StarsAcopPlugin
             AddMessage("Remove stars link to " + srvHost + ":" + port);
             String linkKey = nodeName + "/" + srvHost + "/" + key + ":" + port;
             StarsLink sl;
-            if (dict.TryGetValue(linkKey, out sl) == true)
+            if (starsLinkTable.TryGetValue(linkKey, out sl) == true)
             {
                 // Only when the link's count reaches zero is the server told to stop sending
                 // events for the device, the connection closed and the entry
@@ -175,7 +175,7 @@ namespace StarsAcopPlugin
                     // Undoes the "System flgon" registration sent in Attach.
                     si.Send("System flgoff " + device);
                     si.Disconnect();
-                    dict.Remove(linkKey);
+                    starsLinkTable.Remove(linkKey);
                 }
                 return;
             }
