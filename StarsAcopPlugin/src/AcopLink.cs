@@ -363,15 +363,15 @@ namespace StarsAcopPlugin
                     return;
                 }
                 // Non-numeric types need a constructor that takes a single string.
-                object oo = Activator.CreateInstance(type, data);
+                object instance = Activator.CreateInstance(type, data);
                 if (src is Array)
                 {
                     int length = ((Array)src).Length;
                     for (int i = 0; i < length; i++)
-                        ((Array)src).SetValue(oo, i);
+                        ((Array)src).SetValue(instance, i);
                 }
                 else
-                    src = oo;
+                    src = instance;
             }
             catch (Exception)
             {
@@ -706,11 +706,11 @@ namespace StarsAcopPlugin
                 case TypeCode.Double:
                     return ((double[])obj);
                 case TypeCode.Int32:
-                    int[] tmp = (int[])obj;
-                    double[] ddd = new double[tmp.Length];
-                    for (int i = 0; i < tmp.Length; i++)
-                        ddd[i] = tmp[i];
-                    return ddd;
+                    int[] iArray = (int[])obj;
+                    double[] values = new double[iArray.Length];
+                    for (int i = 0; i < iArray.Length; i++)
+                        values[i] = iArray[i];
+                    return values;
                 case TypeCode.String:
                     // object properties contain their numeric values, too.
                     double[] dArray = new double[((String[])obj).Length];
