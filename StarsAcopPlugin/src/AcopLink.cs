@@ -68,8 +68,7 @@ namespace StarsAcopPlugin
         /// </summary>
         private static void CheckStarsHomePath()
         {
-            char pathSep = Path.DirectorySeparatorChar;
-            String pathSepStr = pathSep.ToString();
+            String pathSepStr = Path.DirectorySeparatorChar.ToString();
             if (!starsHome.EndsWith(pathSepStr))
                 starsHome += pathSepStr;
         }
@@ -245,7 +244,6 @@ namespace StarsAcopPlugin
         {
             // Always 0; errors from address parsing or the server are swallowed so detaching never
             // fails for the caller.
-            int retValue = 0;
             try
             {
                 if (addr != null && starsLink != null)
@@ -259,7 +257,7 @@ namespace StarsAcopPlugin
             catch (Exception)
             {
             }
-            return retValue;
+            return 0;
         }
         //
         // Execute a command from the connection, synchronous behaviour
@@ -344,7 +342,7 @@ namespace StarsAcopPlugin
         {
             if (src == null) { return; }
             if (data == null) { data = ""; }
-            Type type = src is Array ? ((Array)src).GetType().GetElementType() : src.GetType();
+            Type type = src is Array ? src.GetType().GetElementType() : src.GetType();
             try
             {
                 if (ValueIsNumber(type))
@@ -458,8 +456,7 @@ namespace StarsAcopPlugin
                 Object obj = GetOutputDataObject(addr, prop);
                 if (obj == null) { return null; }
                 // The cast fails for any other array type, and the catch turns that into null.
-                int[] iArray = (int[])obj;
-                return iArray;
+                return (int[])obj;
             }
             catch (Exception) { }
             return null;
@@ -470,8 +467,7 @@ namespace StarsAcopPlugin
             {
                 Object obj = GetOutputDataObject(addr, prop);
                 if (obj == null) { return null; }
-                double[] dArray = (double[])obj;
-                return dArray;
+                return (double[])obj;
             }
             catch (Exception) { }
             return null;
@@ -514,8 +510,7 @@ namespace StarsAcopPlugin
                     {
                         // Every element goes through double, so integer targets round; one bad
                         // element makes the whole result null.
-                        object o = Convert.ChangeType(Double.Parse(data[i]), type);
-                        array.SetValue(o, i);
+                        array.SetValue(Convert.ChangeType(Double.Parse(data[i]), type), i);
                     }
                     return array;
                 }
