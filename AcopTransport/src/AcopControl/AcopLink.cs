@@ -22,7 +22,7 @@ namespace AcopControl
         private static string defaultProtocol = null; // default protocol
 
         /// <summary>
-        /// Declared but never read or written in the code shown.
+        /// Declared but never read or written.
         /// </summary>
         private static OrderedDictionary olnkTbl = new OrderedDictionary();
         /// <summary>
