@@ -48,7 +48,7 @@ namespace AcopControl.Tests
          Assert.Null(AcopLink.GetAcopLink(unlisted.GetConnectionKey()));
          Assert.Equal(0, unlisted.Detach());
          Assert.Equal(2, AcopLink.GetAcopLinks(control).Length);
-         Assert.Contains(AcopLink.GetAcopLink((Object)control), new[] { first, second });
+         Assert.Contains(AcopLink.GetAcopLink(control), new[] { first, second });
          AcopLink.ClearAcopLinkTable(control);
          Assert.Empty(AcopLink.GetAcopLinkTable(control));
          Assert.False(first.IsAttached());

@@ -559,7 +559,7 @@ namespace AcopControl
         {
             // For arrays the element type is used, so an int[] reference parses the string as int
             // values.
-            if (reference == null) return null;  else return (GetDataObjectFromString((reference is Array) ? ((Array)reference).GetType().GetElementType() : reference.GetType(), data));
+            if (reference == null) return null;  else return (GetDataObjectFromString((reference is Array) ? reference.GetType().GetElementType() : reference.GetType(), data));
         } //  public static Object GetDataObjectFromString(Object reference, String data)
 
         public static Object GetDataObjectFromString(Type type, String data)
@@ -702,16 +702,15 @@ namespace AcopControl
                 if (flnk != null) alnk = flnk;
                 else
                 {
-                    AcopLink lnk = AcopLink.GetAcopLink((Object)GetAcopControl());
+                    AcopLink lnk = AcopLink.GetAcopLink(GetAcopControl());
                     if (lnk != null) return lnk.GetOutputChannelNames();
                 }
             }
             // Channel names are fetched once and cached for the life of this wrapper.
             if (channelNames != null) return channelNames; // generate String array only once!
             if (alnk == null) return null;
-            String[] outnams = alnk.GetChannelNames();
-            channelNames = outnams;
-            return outnams;
+            channelNames = alnk.GetChannelNames();
+            return channelNames;
         }
 
         /// <summary>
@@ -779,7 +778,6 @@ namespace AcopControl
 
         public int Detach(AcopTraceParameters param)
         {
-            int returnStatus;
             if (alnk == null) throw new Exception("link target does not exist or is not yet initialized");
             if (param != null)
             {
@@ -787,8 +785,7 @@ namespace AcopControl
                 // the normal detach.
                 alnk.StopMonitorTrace();
             }
-            returnStatus = Detach();     
-            return (returnStatus);
+            return (Detach());
         } //  public int Detach(AcopTraceParameters param)
 
         /// <summary>
@@ -1284,7 +1281,7 @@ namespace AcopControl
         /// <summary>
         /// standard link constructor
         /// </summary>
-        public AcopLink() : this((String)null)
+        public AcopLink() : this(null)
         {
         } //  public AcopLink()
 
