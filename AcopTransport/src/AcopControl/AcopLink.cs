@@ -1040,8 +1040,8 @@ namespace AcopControl
                 {
                     lnks = new AcopLink[selectedlnks.GetLength(0)];
                     int cnt = 0;
-                    foreach (AcopLink alnk in selectedlnks)
-                        if (alnk.thisAcop == target && alnk.lid >= 0) lnks[cnt++] = alnk;
+                    foreach (AcopLink lnk in selectedlnks)
+                        if (lnk.thisAcop == target && lnk.lid >= 0) lnks[cnt++] = lnk;
                     Array.Resize(ref lnks, cnt);
                 }
                 Array.Sort(lnks, (a1, a2) => a1.orderedId.CompareTo(a2.orderedId));
@@ -1052,8 +1052,8 @@ namespace AcopControl
                     // callers can compare by reference. The fresh, sorted array is discarded.
                     bool foundDifference = (lnks.Count() != prevlnks.Count());
                     if (!foundDifference)
-                        foreach (AcopLink alnk in prevlnks)
-                            if (!lnks.Contains(alnk))
+                        foreach (AcopLink lnk in prevlnks)
+                            if (!lnks.Contains(lnk))
                             {
                                 foundDifference = true; break;
                             }
@@ -1167,8 +1167,8 @@ namespace AcopControl
             lock (lnkTbl)
             {
                 // A snapshot array is iterated because Detach removes entries from lnkTbl.
-                foreach (AcopLink alnk in lnkTbl.Values.ToArray())
-                    alnk.Detach();
+                foreach (AcopLink lnk in lnkTbl.Values.ToArray())
+                    lnk.Detach();
                 // Runs after every Detach. Detach throws when a link has no alnk, and that
                 // exception leaves the table uncleared.
                 lnkTbl.Clear(); // drop all links
@@ -1182,8 +1182,8 @@ namespace AcopControl
                 Dictionary<String, AcopLink> selectedlnks = new Dictionary<string, AcopLink>();
                 foreach (AcopLink lnk in lnkTbl.Values)
                     if (lnk.GetAcopControl() == target) selectedlnks.Add(lnk.GetConnectionKey(), lnk);
-                foreach (AcopLink alnk in selectedlnks.Values)
-                    alnk.Detach();
+                foreach (AcopLink lnk in selectedlnks.Values)
+                    lnk.Detach();
                 return;
             }
         } // public static void ClearAcopLinkTable(Component target)
